@@ -470,7 +470,10 @@ namespace PlayerSDK
         /// <returns>是否OK</returns>
         public bool SetFrameNumber(uint number)
         {
-            throw new NotSupportedException();
+            if (openState != OpenStateEnum.OpenFile)
+                throw new ApplicationException("File is not opened!|SetFrameNumber");
+
+            return PlayCtrl.PlayM4_SetCurrentFrameNum(playerPort, Convert.ToInt32(number));
         }
 
         /// <summary>
