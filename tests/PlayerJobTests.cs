@@ -167,25 +167,18 @@ namespace PlayerSDK.Tests
         public void DecodesRecordFile()
         {
             ConcurrentDictionary<byte, int> frames = new ConcurrentDictionary<byte, int>();
-            PlayerSDKHC player = new PlayerSDKHC();
-            player.DecodeCallback = (buffer, width, height) =>
-                frames[Marshal.ReadByte(buffer)] = width * 1000 + height;
+            PlayerSDKHC player = Decoder(frames);
 
             Assert.True(player.Open(RecordFile(25, 12)));
-            Assert.True(SpinWait.SpinUntil(() => frames.Count == 12, 5000));
+            AssertDelivered(frames, 12);
             player.Close();
-
-            Assert.Equal(Enumerable.Range(0, 12).Select(i => (byte)i), frames.Keys.OrderBy(b => b));
-            Assert.All(frames.Values, size => Assert.Equal(W * 1000 + H, size));
         }
 
         [Fact]
         public void DecodesLiveStream()
         {
             ConcurrentDictionary<byte, int> frames = new ConcurrentDictionary<byte, int>();
-            PlayerSDKHC player = new PlayerSDKHC();
-            player.DecodeCallback = (buffer, width, height) =>
-                frames[Marshal.ReadByte(buffer)] = width * 1000 + height;
+            PlayerSDKHC player = Decoder(frames);
             byte[] record = Record(25, 6);
 
             Assert.True(player.Open(Unmanaged(record, 0, 40), 40));
@@ -198,10 +191,29 @@ namespace PlayerSDK.Tests
                 Assert.False(player.Open(Unmanaged(record, at, size), (uint)size));
             }
 
-            Assert.True(SpinWait.SpinUntil(() => frames.Count == 6, 5000));
-            Assert.Equal(Enumerable.Range(0, 6).Select(i => (byte)i), frames.Keys.OrderBy(b => b));
-            Assert.All(frames.Values, size => Assert.Equal(W * 1000 + H, size));
+            AssertDelivered(frames, 6);
             player.Close();
+        }
+
+        /// <summary>
+        /// A player whose DecodeCallback keeps each frame's width and height under its first byte.
+        /// </summary>
+        static PlayerSDKHC Decoder(ConcurrentDictionary<byte, int> frames)
+        {
+            PlayerSDKHC player = new PlayerSDKHC();
+            player.DecodeCallback = (buffer, width, height) =>
+                frames[Marshal.ReadByte(buffer)] = width * 1000 + height;
+            return player;
+        }
+
+        /// <summary>
+        /// Waits for frames 0..count-1, each W x H.
+        /// </summary>
+        static void AssertDelivered(ConcurrentDictionary<byte, int> frames, int count)
+        {
+            Assert.True(SpinWait.SpinUntil(() => frames.Count == count, 5000));
+            Assert.Equal(Enumerable.Range(0, count).Select(i => (byte)i), frames.Keys.OrderBy(b => b));
+            Assert.All(frames.Values, size => Assert.Equal(W * 1000 + H, size));
         }
 
         static IntPtr Unmanaged(byte[] bytes, int start, int length)
