@@ -116,7 +116,14 @@ namespace PlayerSDK
             sumH264DecodeSpan += realH264DecodeSpan;
             countH264DecodeFrame++;
             if (decodeCallback != null)
-                ThreadPool.QueueUserWorkItem(DecodeCall, new DecodeBuffer(pBuf, pFrameInfo.nWidth, pFrameInfo.nHeight));
+            {
+                // pBuf is valid only during this callback, so the pool thread gets a copy, which it frees.
+                byte[] frame = new byte[nSize];
+                Marshal.Copy(pBuf, frame, 0, nSize);
+                IntPtr copy = Marshal.AllocHGlobal(nSize);
+                Marshal.Copy(frame, 0, copy, nSize);
+                ThreadPool.QueueUserWorkItem(DecodeCall, new DecodeBuffer(copy, pFrameInfo.nWidth, pFrameInfo.nHeight));
+            }
             // This samples the free pool threads after queuing, and AvailableThreads reports it. A
             // falling value means frames are queued faster than the callback finishes.
             ThreadPool.GetAvailableThreads(out workerThreads, out completionPortThreads);
@@ -145,6 +152,7 @@ namespace PlayerSDK
             realDecodeSpan = watch.ElapsedMilliseconds;
             sumDecodeSpan += realDecodeSpan;
             countDecodeFrame++;
+            Marshal.FreeHGlobal(db.Buffer);
         }
         #endregion
 

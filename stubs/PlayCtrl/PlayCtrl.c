@@ -47,7 +47,7 @@ typedef struct {
     DecCBFun dec;
     unsigned char *pending;     /* stream bytes not yet a whole frame */
     long pendingLen, decoded;
-    unsigned char **kept;       /* delivered frames, valid until the stream is closed */
+    unsigned char *picture;     /* the decoded frame, valid only during the decode callback */
 } Port;
 
 static Port ports[MAX_PORT];
@@ -181,11 +181,9 @@ static void close_file(Port *p)
 
 static void close_stream(Port *p)
 {
-    for (long i = 0; i < p->decoded; i++)
-        free(p->kept[i]);
-    free(p->kept);
+    free(p->picture);
     free(p->pending);
-    p->kept = NULL;
+    p->picture = NULL;
     p->pending = NULL;
     p->pendingLen = p->decoded = 0;
     p->stream = p->playing = 0;
@@ -524,12 +522,10 @@ int PlayM4_InputData(int nPort, const unsigned char *pBuf, unsigned int nSize)
         p->pendingLen += nSize;
         while (p->stream && p->pendingLen >= frame_size(p)) {
             long size = frame_size(p);
-            unsigned char *frame = malloc(size);
+            unsigned char *frame = p->picture ? p->picture : (p->picture = malloc(size));
             memcpy(frame, p->pending, size);
             memmove(p->pending, p->pending + size, p->pendingLen - size);
             p->pendingLen -= size;
-            p->kept = realloc(p->kept, (p->decoded + 1) * sizeof *p->kept);
-            p->kept[p->decoded] = frame;
             FRAME_INFO info = { p->width, p->height, (int)(p->decoded * 1000 / p->rate), T_YV12, p->rate };
             p->decoded++;
             DecCBFun dec = p->decCBStream ? p->dec : NULL;
