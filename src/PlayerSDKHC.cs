@@ -261,6 +261,22 @@ namespace PlayerSDK
                 PlayCtrl.PlayM4_RigisterDrawFun(playerPort, DrawCallbackHandle, 0);
                 return true;
             }
+            return OpenFailed(IntPtr.Zero, null);
+        }
+
+        /// <summary>
+        /// 打开失败:释放头数据、文件流与已获取的端口,并放开流打开所等的InputLock
+        /// </summary>
+        /// <returns>false</returns>
+        bool OpenFailed(IntPtr headBuffer, FileStream fs)
+        {
+            Marshal.FreeHGlobal(headBuffer);
+            if (fs != null)
+                fs.Close();
+            if (playerPort >= 0)
+                PlayCtrl.PlayM4_FreePort(playerPort);
+            playerPort = -1;
+            InputLock.Set();
             return false;
         }
 
@@ -547,25 +563,25 @@ namespace PlayerSDK
             #region    首次打开
 
             if (!PlayCtrl.PlayM4_GetPort(ref playerPort))
-                return false;
+                return OpenFailed(headBuffer, fs);
 
             if (!PlayCtrl.PlayM4_SetStreamOpenMode(playerPort, PlayCtrl.STREAME_FILE))
-                return false;
+                return OpenFailed(headBuffer, fs);
 
             // The input pool is 1024 * 600 = 614400 bytes, near the 0.3M lower bound noted for
             // OpenStream.
             if (!PlayCtrl.PlayM4_OpenStream(playerPort, headBuffer, Convert.ToUInt32(headBytes.Length), 1024 * 600))
-                return false;
+                return OpenFailed(headBuffer, fs);
             if (!PlayCtrl.PlayM4_SetDecCBStream(playerPort, 1))
-                return false;
+                return OpenFailed(headBuffer, fs);
 
             DecCBCallbackHandle = DecCallBack;
             if (!PlayCtrl.PlayM4_SetDecCallBack(playerPort, DecCBCallbackHandle))
-                return false;
+                return OpenFailed(headBuffer, fs);
 
             // Play gets no window, so frames are decoded to the callback and not shown on screen.
             if (!PlayCtrl.PlayM4_Play(playerPort, IntPtr.Zero))
-                return false;
+                return OpenFailed(headBuffer, fs);
 
             openState = OpenStateEnum.OpenDicode;
 
@@ -615,33 +631,33 @@ namespace PlayerSDK
             if (openState == OpenStateEnum.Close)
             {
                 // InputLock holds other callers back while the stream is being set up. It is set
-                // again only on the successful path.
+                // again when the setup ends, whether it succeeds or fails.
                 InputLock.WaitOne();
                 //首次打开,创建流对象
                 if (!PlayCtrl.PlayM4_GetPort(ref playerPort))
                 {
-                    return false;
+                    return OpenFailed(buffer, null);
                 }
 
                 if (!PlayCtrl.PlayM4_SetStreamOpenMode(playerPort, PlayCtrl.STREAME_REALTIME))
-                    return false;
+                    return OpenFailed(buffer, null);
 
                 if (!PlayCtrl.PlayM4_OpenStream(playerPort, buffer, bufferSize, 1024 * 600))
-                    return false;
+                    return OpenFailed(buffer, null);
 
                 // In real-time mode the picture size is read right after the header opens, before
                 // any frame is decoded.
                 if (!PlayCtrl.PlayM4_GetPictureSize(playerPort, out width, out height))
-                    return false;
+                    return OpenFailed(buffer, null);
                 if (!PlayCtrl.PlayM4_SetDecCBStream(playerPort, 1))
-                    return false;
+                    return OpenFailed(buffer, null);
 
                 DecCBCallbackHandle = DecCallBack;
                 if (!PlayCtrl.PlayM4_SetDecCallBack(playerPort, DecCBCallbackHandle))
-                    return false;
+                    return OpenFailed(buffer, null);
 
                 if (!PlayCtrl.PlayM4_Play(playerPort, IntPtr.Zero))
-                    return false;
+                    return OpenFailed(buffer, null);
 
                 #region   释放内存块
                 Marshal.FreeHGlobal(buffer);

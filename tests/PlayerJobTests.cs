@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using IPlayer;
 using Xunit;
@@ -181,7 +182,10 @@ namespace PlayerSDK.Tests
             PlayerSDKHC player = Decoder(frames);
             byte[] record = Record(25, 6);
 
-            Assert.True(player.Open(Unmanaged(record, 0, 40), 40));
+            // A refused head leaves the player free for the next open.
+            Assert.False(player.Open(Unmanaged(Record(25, 0, "XXXX"), 0, 40), 40));
+            Task<bool> open = Task.Run(() => player.Open(Unmanaged(record, 0, 40), 40));
+            Assert.True(open.Wait(5000) && open.Result);
             Assert.Equal(OpenStateEnum.OpenStream, player.OpenState);
             Assert.Equal(W, player.Width);
             Assert.Equal(H, player.Height);
