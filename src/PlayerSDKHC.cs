@@ -702,12 +702,12 @@ namespace PlayerSDK
                         openState = OpenStateEnum.Close;
                         break;
                     case OpenStateEnum.OpenDicode:
-                        // The decode-only open releases its stream and port here, but playState is
-                        // left unchanged.
+                    case OpenStateEnum.OpenStream:
+                        // The decode and stream opens stop and release their stream and port here, but
+                        // playState is left unchanged.
+                        PlayCtrl.PlayM4_Stop(playerPort);
                         PlayCtrl.PlayM4_CloseStream(playerPort);
                         PlayCtrl.PlayM4_FreePort(playerPort);
-                        break;
-                    case OpenStateEnum.OpenStream:
                         break;
                     case OpenStateEnum.Close:
                         break;

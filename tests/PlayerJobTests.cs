@@ -197,6 +197,13 @@ namespace PlayerSDK.Tests
 
             AssertDelivered(frames, 6);
             player.Close();
+
+            // Close frees the stream's port: more opens than the library has ports all succeed.
+            for (int i = 0; i <= 500; i++)
+            {
+                Assert.True(player.Open(Unmanaged(record, 0, 40), 40));
+                player.Close();
+            }
         }
 
         /// <summary>

@@ -331,11 +331,13 @@ int PlayM4_Stop(int nPort)
 {
     pthread_mutex_lock(&lock);
     Port *p = taken(nPort);
-    int ok = p && p->file;
-    if (ok) {
+    int ok = p && (p->file || p->stream);
+    if (ok && p->file) {
         stop_clock(p);
         p->cur = 0;
         p->paused = 0;
+    } else if (ok) {
+        p->playing = 0;
     }
     pthread_mutex_unlock(&lock);
     return ok;
