@@ -135,9 +135,11 @@ namespace PlayerSDK
         private void DrawCallback(int nPort, IntPtr hDc, int nUser)
         {
             // Graphics.FromHdc wraps the device context that the library supplies for the duration
-            // of this callback, so drawing goes onto the frame being shown.
+            // of this callback, so drawing goes onto the frame being shown. The Graphics is disposed
+            // when the paint callback returns.
             if (paintCallback != null)
-                paintCallback(Graphics.FromHdc(hDc));
+                using (Graphics graphics = Graphics.FromHdc(hDc))
+                    paintCallback(graphics);
         }
 
         void DecodeCall(object state)
@@ -148,10 +150,12 @@ namespace PlayerSDK
             Stopwatch watch = Stopwatch.StartNew();
             decodeCallback(db.Buffer, db.Width, db.Height);
             // This is the time spent inside the user callback only. The native decode interval is
-            // measured separately.
-            realDecodeSpan = watch.ElapsedMilliseconds;
-            sumDecodeSpan += realDecodeSpan;
-            countDecodeFrame++;
+            // measured separately. Several pool threads may finish at once, so the sum and count
+            // are added atomically.
+            long span = watch.ElapsedMilliseconds;
+            realDecodeSpan = span;
+            Interlocked.Add(ref sumDecodeSpan, span);
+            Interlocked.Increment(ref countDecodeFrame);
             Marshal.FreeHGlobal(db.Buffer);
         }
         #endregion
@@ -249,7 +253,7 @@ namespace PlayerSDK
             if (this.handle == IntPtr.Zero && handle != IntPtr.Zero)
                 this.handle = handle;
             if (this.handle != IntPtr.Zero)
-                PlayCtrl.PlayM4_SetFileEndMsg(playerPort, handle, 0x1111);
+                PlayCtrl.PlayM4_SetFileEndMsg(playerPort, this.handle, 0x1111);
 
             if (PlayCtrl.PlayM4_OpenFile(playerPort, file))
             {
@@ -589,9 +593,11 @@ namespace PlayerSDK
             #endregion
 
             // Data is fed only when a decode callback was set before Open. The stream is passed to
-            // the worker, which closes it when done.
+            // the worker, which closes it when done; without a callback it is closed here.
             if (decodeCallback != null)
                 ThreadPool.QueueUserWorkItem(RecordCall, fs);
+            else
+                fs.Close();
 
             return true;
         }
