@@ -50,9 +50,8 @@ namespace PlayerSDK
 
         public long AverageH264DecodeSpan
         {
-            // This is integer division, so the fraction is truncated before the conversion.
-            // Convert.ToInt64 does no rounding here.
-            get { return Convert.ToInt64(sumH264DecodeSpan / countH264DecodeFrame); }
+            // This is integer division, so the fraction is truncated.
+            get { return sumH264DecodeSpan / countH264DecodeFrame; }
         }
 
         public long RealH264DecodeSpan
@@ -62,7 +61,7 @@ namespace PlayerSDK
 
         public long AverageDecodeSpan
         {
-            get { return Convert.ToInt64(sumDecodeSpan / countDecodeFrame); }
+            get { return sumDecodeSpan / countDecodeFrame; }
         }
 
         public long RealDecodeSpan
@@ -561,7 +560,7 @@ namespace PlayerSDK
             IntPtr headBuffer = Marshal.AllocHGlobal(headBytes.Length);
 
             FileStream fs = new FileStream(fi.FullName, FileMode.Open, FileAccess.Read);
-            fs.Read(headBytes, 0, Convert.ToInt32(fileHeadLen));
+            fs.Read(headBytes, 0, fileHeadLen);
             Marshal.Copy(headBytes, 0, headBuffer, fileHeadLen);
 
             #region    首次打开
