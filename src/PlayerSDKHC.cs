@@ -117,10 +117,8 @@ namespace PlayerSDK
             if (decodeCallback != null)
             {
                 // pBuf is valid only during this callback, so the pool thread gets a copy, which it frees.
-                byte[] frame = new byte[nSize];
-                Marshal.Copy(pBuf, frame, 0, nSize);
                 IntPtr copy = Marshal.AllocHGlobal(nSize);
-                Marshal.Copy(frame, 0, copy, nSize);
+                unsafe { Buffer.MemoryCopy(pBuf.ToPointer(), copy.ToPointer(), nSize, nSize); }
                 ThreadPool.QueueUserWorkItem(DecodeCall, new DecodeBuffer(copy, pFrameInfo.nWidth, pFrameInfo.nHeight));
             }
             // This samples the free pool threads after queuing, and AvailableThreads reports it. A
